@@ -221,7 +221,10 @@ namespace Midnight {
    {
     // If composition cannot be applied, the timer and backups must still
     // continue.
-    if(presentation!=null)presentation.Tick(this,RectangleToScreen(new Rectangle(0,72,ClientSize.Width,Math.Max(1,ClientSize.Height-72-log.Height-state.Height-gameTools.Height))));
+    Rectangle area=RectangleToScreen(new Rectangle(0,72,ClientSize.Width,Math.Max(1,ClientSize.Height-72-log.Height-state.Height-gameTools.Height)));
+    // Arrange also centres the client's other windows in the frame and fills the client's folder
+    // dialog with the client path, once per window.
+    if(presentation!=null){presentation.Tick(this,area);Windows.Arrange(game.Id,area,store.Client,true,seen);}
    }
    catch(Exception ex)
    {
