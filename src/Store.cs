@@ -3,7 +3,7 @@
  * character under Characters with its player.dat and Backups, the play session in session.json,
  * and for the backup server the personal token and the saved states still to send under Pending.
  * A play session puts one character's player.dat into the client folder and brings every change
- * back; whatever a character's player.dat held before a change is first copied to its Backups.
+ * back; every state a character's player.dat has held is kept in its Backups.
  */
 namespace Midnight {
 using System;
@@ -44,19 +44,29 @@ public class Store {
   public void Restore(string name,string file) { Import(name,file); }
 
   /// <summary>
-  /// Makes data the character's player.dat after its old one is copied to Backups, and queues it
-  /// for the backup server when one is set.
+  /// Makes data the character's player.dat. Backups keeps both the old and the new state, and the
+  /// new one is queued for the backup server when one is set.
   /// </summary>
   void Keep(string name,byte[] data) {
     Snapshot(name);
     Disk.Atomic(Dat(name),data);
+    Snapshot(name);
     if(Config.BackupUrl!="") Disk.Atomic(Path.Combine(Pending,name,Stamp()+".dat"),data);
   }
-  void Snapshot(string name) { if(File.Exists(Dat(name))) { string copy=Path.Combine(Profile(name),"Backups",Stamp()+".dat"); Directory.CreateDirectory(Path.GetDirectoryName(copy)); File.Copy(Dat(name),copy); } }
   /// <summary>
-  /// Sorts in time order; the random tail keeps two stamps of the same millisecond apart.
+  /// Copies player.dat into Backups unless the newest backup already holds the same bytes.
   /// </summary>
-  static string Stamp() { return DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N").Substring(0,8); }
+  void Snapshot(string name) {
+    if(!File.Exists(Dat(name))) return;
+    string backups=Path.Combine(Profile(name),"Backups"); Directory.CreateDirectory(backups);
+    string last=Directory.GetFiles(backups,"*.dat").OrderBy(f=>Path.GetFileName(f),StringComparer.Ordinal).LastOrDefault();
+    if(last==null || Disk.HashFile(last)!=Disk.HashFile(Dat(name))) File.Copy(Dat(name),Path.Combine(backups,Stamp()+".dat"));
+  }
+  /// <summary>
+  /// Stamps sort in time order, and each is later than the one before even within one clock tick.
+  /// </summary>
+  static string Stamp() { lock(clock) { last=Math.Max(DateTime.UtcNow.Ticks,last+1); return new DateTime(last).ToString("yyyyMMdd-HHmmss-fffffff"); } }
+  static readonly object clock=new object(); static long last;
 
   public void PreflightSnapshot(string name) { CheckNoClient(); Snapshot(name); }
   /// <summary>
