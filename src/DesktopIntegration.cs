@@ -35,7 +35,7 @@ public static class DesktopIntegration {
   /// replace is set. Without a desktop folder there is nothing to do.
   /// </summary>
   public static void Shortcut(string root,bool replace) {
-    string desktop=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), link=Path.Combine(desktop,"UO Lanvifen.url");
+    string desktop=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), link=Path.Combine(desktop,"Lanvifen launcher.url");
     if(!Directory.Exists(desktop) || (File.Exists(link) && !replace)) return;
     File.WriteAllText(link,"[InternetShortcut]\r\nURL="+new Uri(Application.ExecutablePath).AbsoluteUri+"\r\nWorkingDirectory="+root+"\r\nIconFile="+Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","lanvifen.ico")+"\r\nIconIndex=0\r\n");
   }
