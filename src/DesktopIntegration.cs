@@ -29,7 +29,11 @@ public static class DesktopIntegration {
       if(windows) { Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows NT\CurrentVersion\Fonts",Path.GetFileNameWithoutExtension(file)+" (TrueType)",target); AddFontResource(target); }
     }
   }
-  public static Font UiFont(float size) { if(fonts.Families.Length==0) throw new IOException("The client font UO Classic (rough) is not in the launcher's assets."); return new Font(fonts.Families[0],size); }
+  /// <summary>
+  /// The installed client font. Elsewhere than Windows a private family cannot be measured, so the
+  /// font is asked for by name from the user's font folder, which fontconfig reads at start.
+  /// </summary>
+  public static Font UiFont(float size) { if(fonts.Families.Length==0) throw new IOException("The client font UO Classic (rough) is not in the launcher's assets."); return Environment.OSVersion.Platform==PlatformID.Win32NT?new Font(fonts.Families[0],size):new Font(fonts.Families[0].Name,size); }
   /// <summary>
   /// Writes an internet shortcut to the launcher on the desktop; one already there is kept unless
   /// replace is set. Without a desktop folder there is nothing to do.

@@ -1,5 +1,5 @@
 /*
- * The launcher's hotkey rules and credits window.
+ * The launcher's hotkey rules, credits window and font.
  */
 namespace Midnight {
 using System.IO;
@@ -23,6 +23,13 @@ public class WindowTests {
       Assert.Contains(all,c=>c is Label && c.Text=="Build 7");
       Assert.Contains("Lead:\nIolo",all.OfType<RichTextBox>().Single().Text.Replace("\r",""));
     }
+  }
+
+  [Fact] public void UiFontFromAssetsCanBeMeasured() {
+    string assets=Install.Folder();
+    File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf",Path.Combine(assets,"DejaVuSans.ttf"));
+    DesktopIntegration.InstallFont(assets);
+    using(var label=new Label{Font=DesktopIntegration.UiFont(12)}) Assert.True(label.PreferredHeight>0);
   }
 }
 }
