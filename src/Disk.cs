@@ -18,13 +18,15 @@ public static class Disk {
   static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-","").ToLowerInvariant(); }
   public static void Save(string path,object o) { Atomic(path,Encoding.UTF8.GetBytes(Json.Serialize(o))); }
   public static T Load<T>(string path) { return Json.Deserialize<T>(File.ReadAllText(path,Encoding.UTF8)); }
+  public static void Atomic(string path,byte[] data) { Atomic(path,new MemoryStream(data)); }
   /// <summary>
-  /// The bytes are flushed to disk in path.tmp before it replaces path in one step.
+  /// The bytes are copied from data and flushed to disk in path.tmp before it replaces path in one
+  /// step, so a file of any size passes without being held in memory.
   /// </summary>
-  public static void Atomic(string path,byte[] data) {
+  public static void Atomic(string path,Stream data) {
     Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
     string temp=path+".tmp";
-    using(var f=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None)) { f.Write(data,0,data.Length); f.Flush(true); }
+    using(var f=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None)) { data.CopyTo(f); f.Flush(true); }
     if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path);
   }
   /// <summary>

@@ -112,6 +112,7 @@ namespace Midnight
         private readonly Font headingFont = new Font("Georgia", 19f, FontStyle.Bold);
         private readonly Font roleFont = new Font("Segoe UI", 10f, FontStyle.Bold);
         private readonly Font nameFont = new Font("Georgia", 12f, FontStyle.Regular);
+        private readonly Font bodyFont = new Font("Segoe UI", 10f);
 
         /// <summary>
         /// root is searched before client for CREDITS.TXT. If neither holds the file, four built-in
@@ -120,7 +121,7 @@ namespace Midnight
         public CreditsWindow(string root,string client)
         {
             Text="UO Lanvifen | Credits"; StartPosition=FormStartPosition.CenterParent; Size=new Size(740,780); MinimumSize=new Size(560,480); MaximizeBox=false;
-            BackColor=Color.FromArgb(17,15,20); ForeColor=Color.FromArgb(227,217,199); Padding=new Padding(20); Font=new Font("Segoe UI",10f);
+            BackColor=Color.FromArgb(17,15,20); ForeColor=Color.FromArgb(227,217,199); Padding=new Padding(20); Font=bodyFont;
             string file=Path.Combine(root,"CREDITS.TXT"); if(!File.Exists(file))file=Path.Combine(client,"CREDITS.TXT");
             // \x1A characters and carriage returns are removed so that CRLF and LF files split
             // into the same lines; the text is read with the system default code page.
@@ -166,7 +167,7 @@ namespace Midnight
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            if(disposing){headingFont.Dispose();roleFont.Dispose();nameFont.Dispose();}
+            if(disposing){headingFont.Dispose();roleFont.Dispose();nameFont.Dispose();bodyFont.Dispose();}
         }
     }
 }

@@ -57,7 +57,7 @@ public class Updater {
       // paths were new in this update, so they are deleted.
       if (t.Existing.Contains(e.path)) {
         string backup = Disk.Under(Path.Combine(oldRoot,"old"),e.path);
-        Disk.Atomic(installed,File.ReadAllBytes(backup));
+        using(var f=File.OpenRead(backup)) Disk.Atomic(installed,f);
       } else if (File.Exists(installed)) File.Delete(installed);
     }
     // The journal is removed only after every file is restored, so a failure part way leaves it

@@ -51,6 +51,10 @@ public class ServerTests : IClassFixture<StandInServer> {
     Assert.Throws<IOException>(()=>new Updater(s).Run());
     Assert.Equal(installed,File.ReadAllBytes(Path.Combine(s.Client,"ART.MUL")));
     Assert.False(File.Exists(Path.Combine(s.Root,"update-transaction.json")));
+    string backup=Path.Combine(s.Root,"Updates","big","old","ART.MUL"); Directory.CreateDirectory(Path.GetDirectoryName(backup));
+    using(var f=File.Create(backup)) f.SetLength(2147483648L);
+    Disk.Save(Path.Combine(s.Root,"update-transaction.json"),new Transaction{Folder="big",Files=new[]{new Entry{path="ART.MUL"}},Existing=new[]{"ART.MUL"}});
+    try { new Updater(s).Recover(); Assert.Equal(2147483648L,new FileInfo(Path.Combine(s.Client,"ART.MUL")).Length); } finally { File.Delete(backup); File.Delete(Path.Combine(s.Client,"ART.MUL")); }
   }
 
   [Fact] public void UnlistedExecutableGoesToQuarantine() {
