@@ -65,7 +65,7 @@ namespace Midnight
         [DllImport("user32.dll")] static extern IntPtr GetMenu(IntPtr h);
         [DllImport("user32.dll")] static extern bool SetMenu(IntPtr h,IntPtr menu);
         [DllImport("user32.dll")] static extern bool DrawMenuBar(IntPtr h);
-        [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int w,int z,uint flags);
+        [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int width,int height,uint flags);
         delegate bool EnumProc(IntPtr h,IntPtr p);
         [StructLayout(LayoutKind.Sequential)] struct Rect{public int L,T,R,B; public Rectangle Rectangle{get{return Rectangle.FromLTRB(L,T,R,B);}}}
         /// <summary>
@@ -194,7 +194,7 @@ namespace Midnight
         public FrameWindow(string file){FormBorderStyle=FormBorderStyle.None;ShowInTaskbar=false;BackColor=Color.Black;DoubleBuffered=true;if(File.Exists(file))art=Image.FromFile(file);}
         protected override bool ShowWithoutActivation{get{return true;}}
         protected override CreateParams CreateParams{get{CreateParams p=base.CreateParams;p.ExStyle|=0x00000020|0x00000080|0x08000000;return p;}} //不激活 + 不干扰游戏鼠标
-        [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int w,int z,uint flags);
+        [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int width,int height,uint flags);
         /// <summary>
         /// Covers bounds, then cuts away the top 72 px, the bottom footerHeight px and every
         /// rectangle in windows (moved from screen to form coordinates). Only the part left over is

@@ -55,8 +55,8 @@ namespace Midnight
                 // The diamond is centred on the top edge and reaches 8 px down, so it crosses the
                 // outer outline drawn at r.Y+2.
                 int x=r.Left+r.Width/2;
-                Point[] twilight = { new Point(x,r.Top), new Point(x+4,r.Top+4), new Point(x,r.Top+8), new Point(x-4,r.Top+4) };
-                g.DrawPolygon(gold,twilight);
+                Point[] diamond = { new Point(x,r.Top), new Point(x+4,r.Top+4), new Point(x,r.Top+8), new Point(x-4,r.Top+4) };
+                g.DrawPolygon(gold,diamond);
             }
         }
     }

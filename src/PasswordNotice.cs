@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 public sealed class PasswordNotice : Form {
-  [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int w,int z,uint flags);
+  [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h,IntPtr after,int x,int y,int width,int height,uint flags);
   public PasswordNotice() {
     FormBorderStyle=FormBorderStyle.None; ShowInTaskbar=false; StartPosition=FormStartPosition.Manual; BackColor=Color.FromArgb(24,22,27); Padding=new Padding(12); Size=new Size(260,96);
     Controls.Add(new Label{Dock=DockStyle.Fill,ForeColor=Color.FromArgb(227,203,159),Text="Type your password only into the game's own dialog. The launcher never reads or stores it."});
