@@ -82,7 +82,7 @@ namespace Midnight
         /// Reads 4 bytes at the client's module base plus rva. It gives true for a non-zero value
         /// and null if the read fails or returns fewer than 4 bytes.
         /// </summary>
-        Nullable<bool> Flag(int rva){ byte[] b=new byte[4]; IntPtr read; long a=process.MainModule.BaseAddress.ToInt64()+rva; return ReadProcessMemory(process.Handle,new IntPtr(a),b,new IntPtr(4),out read)&&read.ToInt32()==4 ? (Nullable<bool>)(BitConverter.ToInt32(b,0)!=0) : (Nullable<bool>)null; }
+        Nullable<bool> Flag(int rva){ byte[] b=new byte[4]; IntPtr read; return ReadProcessMemory(process.Handle,new IntPtr(process.MainModule.BaseAddress.ToInt64()+rva),b,new IntPtr(4),out read)&&read.ToInt32()==4 ? (Nullable<bool>)(BitConverter.ToInt32(b,0)!=0) : null; }
         /// <summary>
         /// Acts only when the current flag differs from on; after the toggle command it reads the
         /// flag again to confirm. Both the flag address and the command id depend on isMusic. An
@@ -121,7 +121,7 @@ namespace Midnight
         {   var windows=new List<IntPtr>();
             // Collects windows in the order EnumWindows returns them; later steps treat the last
             // entry as the one the frame sits behind.
-            EnumWindows((h,unused)=>{ uint p;GetWindowThreadProcessId(h,out p); if((long)p==process.Id&&IsWindowVisible(h)&&!IsIconic(h))windows.Add(h);return true;},IntPtr.Zero);
+            EnumWindows((h,unused)=>{ uint p;GetWindowThreadProcessId(h,out p); if(p==process.Id&&IsWindowVisible(h)&&!IsIconic(h))windows.Add(h);return true;},IntPtr.Zero);
             foreach(var w in windows)
             {   string cls=Text(w,true),title=Text(w,false);
                 // Happens once. Main is sized to 648 px wide and 526 px high minus a trim clamped
