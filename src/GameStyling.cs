@@ -4,7 +4,7 @@
  * all call it from their paint handlers, so any change to it restyles all of them. CreditsWindow
  * reads a plain-text credits file and puts its first two non-blank lines into a header. It appends
  * the remaining lines one at a time to a read-only rich text box, formatting each line as it goes.
- * The window owns three fonts and releases them when it is disposed.
+ * The window owns four fonts and releases them when it is disposed.
  */
 namespace Midnight
 {

@@ -26,8 +26,8 @@ public class Updater {
     var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     long expectedTotal = 0;
     foreach (var f in m.files) {
-      // The result is discarded, so this call is made only for whatever check Disk.Under applies
-      // to the entry path.
+      // The result is discarded; the call only refuses an entry path that is rooted or leaves the
+      // client folder.
       Disk.Under(client,f.path);
       // Paths are unique without regard to case, so "Art.mul" and "ART.MUL" clash. Any entry named
       // player.dat is refused, and the hash must be exactly 64 hex digits.
